@@ -1,0 +1,17 @@
+namespace EasyScreen_ServeurK
+{
+    // ----------------------------------------------------------------
+    // Clé (32 octets) de signature HMAC-SHA256 du fichier licence
+    // ----------------------------------------------------------------
+    internal static class Notifbox
+    {
+        public static byte[] GetAesKey()
+        {
+            return new byte[]
+            {
+                0xC6, 0x48, 0x73, 0x64, 0xE2, 0x02, 0x8B, 0xBD, 0x7F, 0x11, 0x19, 0x4E, 0x75, 0x24, 0x7D, 0xDC,
+                0xCC, 0xCA, 0x46, 0xC5, 0xAC, 0xC7, 0x7D, 0x93, 0x10, 0x6E, 0x69, 0x40, 0xD9, 0xBB, 0xF1, 0x79
+            };
+        }
+    }
+}
