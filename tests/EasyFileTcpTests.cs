@@ -89,6 +89,34 @@ public class EasyFileTcpTests
             ident.Dispose();
         }
 
+        // a PC that answers on 8098 with another certificate is not sent the file
+        var (other, otherId) = await IdentifyAsync("PC-AUTRE");
+        using RSA key = RSA.Create(2048);
+        using X509Certificate2 otherCert = new CertificateRequest("CN=easyscreen_bestidentity", key,
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        TcpListener impostor = new TcpListener(IPAddress.Loopback, 8098);
+        impostor.Start();
+        try
+        {
+            Task<string> header = Task.Run(async () =>
+            {
+                using TcpClient tcp = await impostor.AcceptTcpClientAsync();
+                using SslStream ssl = new SslStream(tcp.GetStream());
+                await ssl.AuthenticateAsServerAsync(otherCert);
+                string received = await ReadStringAsync(ssl);
+                return received.Length > 0 ? received : throw new IOException("fermé");
+            });
+            using SslStream sender = await ConnectTlsAsync(8097);
+            await sender.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(new EasyFileHeader { TargetId = otherId, FileName = "x", FileSize = 1 }));
+            Exception refused = await Assert.ThrowsAnyAsync<Exception>(() => header.WaitAsync(TimeSpan.FromSeconds(20)));
+            Assert.IsNotType<TimeoutException>(refused);
+        }
+        finally
+        {
+            impostor.Stop();
+            other.Dispose();
+        }
+
         using SslStream lost = await ConnectTlsAsync(8097);
         await lost.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(new EasyFileHeader { TargetId = "000000", FileName = "x", FileSize = 1 }));
         string answer = "";

@@ -97,11 +97,30 @@ public class EasyFileWebTests
         Assert.Equal("incoming_transfer", incoming.GetProperty("action").GetString());
         Assert.Equal("a.bin", incoming.GetProperty("fileName").GetString());
 
+        // another socket cannot take over a receiver id that is still open
+        using ClientWebSocket impostor = await ConnectAsync("easyfiletransfer");
+        await SendAsync(impostor, new { action = "register_receiver", id = "111111" });
+        await SendAsync(impostor, new { action = "start_transfer", fromId = "333333", targetId = "999999", fileName = "c.bin", fileSize = 1 });
+        Assert.Equal("transfer_error", (await ReceiveJsonAsync(impostor)).GetProperty("action").GetString());
+        using ClientWebSocket second = await ConnectAsync("easyfiletransfer");
+        await SendAsync(second, new { action = "start_transfer", fromId = "333333", targetId = "111111", fileName = "b.bin", fileSize = 16 });
+        Assert.Equal("transfer_ready", (await ReceiveJsonAsync(second)).GetProperty("action").GetString());
+        Assert.Equal("b.bin", (await ReceiveJsonAsync(receiver)).GetProperty("fileName").GetString());
+
+        // two senders to one receiver: each message is relayed whole
         byte[] chunk = RandomNumberGenerator.GetBytes(4096);
-        await sender.SendAsync(chunk, WebSocketMessageType.Binary, true, CancellationToken.None);
+        await sender.SendAsync(chunk.AsMemory(0, 2048), WebSocketMessageType.Binary, false, CancellationToken.None);
+        byte[] start = new byte[2048];
+        for (int got = 0; got < start.Length;)
+            got += (await receiver.ReceiveAsync(start.AsMemory(got), CancellationToken.None)).Count;
+        byte[] otherChunk = RandomNumberGenerator.GetBytes(16);
+        await second.SendAsync(otherChunk, WebSocketMessageType.Binary, true, CancellationToken.None);
+        await Task.Delay(300);
+        await sender.SendAsync(chunk.AsMemory(2048), WebSocketMessageType.Binary, true, CancellationToken.None);
         var (type, data) = await ReceiveRawAsync(receiver);
         Assert.Equal(WebSocketMessageType.Binary, type);
-        Assert.Equal(chunk, data);
+        Assert.Equal(chunk, start.Concat(data).ToArray());
+        Assert.Equal(otherChunk, (await ReceiveRawAsync(receiver)).data);
 
         await SendAsync(sender, new { action = "transfer_done" });
         Assert.Equal("transfer_complete", (await ReceiveJsonAsync(receiver)).GetProperty("action").GetString());

@@ -290,7 +290,10 @@ namespace EasyScreen_ServeurTCP
                     await ssl.WriteAsync(response, 0, response.Length);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[EasyFile] Erreur commande : {ex.Message}");
+            }
         }
         private static string GetClientsJson()
         {
@@ -367,7 +370,8 @@ namespace EasyScreen_ServeurTCP
                     {
                         await targetTcp.ConnectAsync(targetClient.Ip, 8098);
                         using (SslStream targetSsl = new SslStream(targetTcp.GetStream(), false,
-                            (s, cert, chain, err) => true))
+                            (s, cert, chain, err) => err == SslPolicyErrors.None ||
+                                (cert != null && cert.GetCertHashString() == _cert.GetCertHashString())))
                         {
                             await targetSsl.AuthenticateAsClientAsync("easyscreen_bestidentity");
 

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -26,6 +27,7 @@ namespace EasyScreen_ServeurTCP
         private static ConcurrentDictionary<WebSocket, string> efWebClientNames = new();
         private static ConcurrentDictionary<WebSocket, WebSocket> efFileRelayTargets = new();
         private static ConcurrentDictionary<string, WebSocket> efTransferReceivers = new();
+        private static ConditionalWeakTable<WebSocket, SemaphoreSlim> efSendLocks = new();
 
         // ── Enregistrer les chemins dans le serveur Web ───────────────────────
         public static void RegisterPaths(HashSet<string> allowedPaths)
@@ -153,6 +155,7 @@ namespace EasyScreen_ServeurTCP
         private static async Task HandleTransferAsync(WebSocket ws)
         {
             string senderClientId = "";
+            SemaphoreSlim? relayLock = null;
             try
             {
                 byte[] buffer = new byte[65536];
@@ -174,16 +177,19 @@ namespace EasyScreen_ServeurTCP
 
                         if (result.MessageType == WebSocketMessageType.Binary)
                         {
-                            // Relayer le chunk binaire directement au destinataire
+                            // Relayer le chunk binaire directement au destinataire,
+                            // un message entier à la fois par destinataire
                             if (efFileRelayTargets.TryGetValue(ws, out var relayTarget) &&
                                 relayTarget.State == WebSocketState.Open)
                             {
+                                relayLock ??= await LockSendAsync(relayTarget);
                                 await relayTarget.SendAsync(
                                     new ArraySegment<byte>(buffer, 0, result.Count),
                                     WebSocketMessageType.Binary,
                                     result.EndOfMessage,
                                     CancellationToken.None);
                             }
+                            if (result.EndOfMessage) { relayLock?.Release(); relayLock = null; }
                         }
                         else
                         {
@@ -211,7 +217,9 @@ namespace EasyScreen_ServeurTCP
                     if (action == "register_receiver")
                     {
                         string id = root.TryGetProperty("id", out var idEl) ? (idEl.GetString() ?? "") : "";
-                        if (!string.IsNullOrEmpty(id))
+                        // Ne pas remplacer le récepteur encore ouvert d'un autre socket
+                        if (!string.IsNullOrEmpty(id) &&
+                            (!efTransferReceivers.TryGetValue(id, out var current) || current.State != WebSocketState.Open))
                             efTransferReceivers[id] = ws;
                     }
                     else if (action == "start_transfer")
@@ -254,7 +262,10 @@ namespace EasyScreen_ServeurTCP
             catch { }
             finally
             {
+                relayLock?.Release();
                 efFileRelayTargets.TryRemove(ws, out _);
+                foreach (var receiver in efTransferReceivers.Where(kvp => ReferenceEquals(kvp.Value, ws)).ToList())
+                    efTransferReceivers.TryRemove(receiver);
             }
         }
 
@@ -348,6 +359,7 @@ namespace EasyScreen_ServeurTCP
 
         private static async Task SendJsonAsync(WebSocket ws, object obj)
         {
+            SemaphoreSlim sendLock = await LockSendAsync(ws);
             try
             {
                 if (ws.State != WebSocketState.Open) return;
@@ -355,6 +367,15 @@ namespace EasyScreen_ServeurTCP
                 await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
             }
             catch { }
+            finally { sendLock.Release(); }
+        }
+
+        // Un seul envoi à la fois par WebSocket (plusieurs expéditeurs vers un destinataire)
+        private static async Task<SemaphoreSlim> LockSendAsync(WebSocket ws)
+        {
+            SemaphoreSlim sendLock = efSendLocks.GetValue(ws, _ => new SemaphoreSlim(1, 1));
+            await sendLock.WaitAsync();
+            return sendLock;
         }
     }
 }
