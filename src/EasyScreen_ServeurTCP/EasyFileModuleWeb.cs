@@ -264,8 +264,7 @@ namespace EasyScreen_ServeurTCP
             {
                 relayLock?.Release();
                 efFileRelayTargets.TryRemove(ws, out _);
-                foreach (var receiver in efTransferReceivers.Where(kvp => ReferenceEquals(kvp.Value, ws)).ToList())
-                    efTransferReceivers.TryRemove(receiver);
+                UnregisterClient(ws);
             }
         }
 
