@@ -1,4 +1,3 @@
-using EasyScreen_ServerTCP;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
