@@ -262,7 +262,6 @@ namespace EasyScreen_ServeurTCP
             finally
             {
                 relayLock?.Release();
-                efFileRelayTargets.TryRemove(ws, out _);
                 UnregisterClient(ws);
             }
         }
